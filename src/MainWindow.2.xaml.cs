@@ -277,6 +277,194 @@ namespace AegisSecurityUI
             worker.RunWorkerAsync();
         }
 
+        private void RefreshBlockingStatus()
+        {
+            if (blockingRefreshRunning)
+            {
+                return;
+            }
+
+            blockingRefreshRunning = true;
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.DoWork += delegate(object s, DoWorkEventArgs args) { args.Result = ReadBlockingStatus(); };
+            worker.RunWorkerCompleted += delegate(object s, RunWorkerCompletedEventArgs args)
+            {
+                blockingRefreshRunning = false;
+                BlockingStatusResult result = args.Error == null ? args.Result as BlockingStatusResult : null;
+                if (result == null)
+                {
+                    BlockingHeadlineText.Text = "Hosts file unavailable";
+                    BlockingDetailText.Text = "The hosts file could not be read, so the blocking state is unknown." + (args.Error != null ? "\n\n" + args.Error.Message : "");
+                    BlockedDomainCountText.Text = "—";
+                    BlockedTodayCountText.Text = "—";
+                    return;
+                }
+
+                updatingBlockingUi = true;
+                try
+                {
+                    foreach (CheckBox toggle in new[] { BlockAdsToggle, BlockTrackersToggle, BlockTelemetryToggle })
+                    {
+                        toggle.IsChecked = result.Counts[Convert.ToString(toggle.Tag)] > 0;
+                    }
+                }
+                finally
+                {
+                    updatingBlockingUi = false;
+                }
+
+                List<string> active = BlockingCategoryKeys.Where(key => result.Counts[key] > 0).Select(DescribeBlockingCategory).ToList();
+                int total = BlockingCategoryKeys.Sum(key => result.Counts[key]);
+                BlockedDomainCountText.Text = total.ToString();
+                BlockedTodayCountText.Text = result.LoggingEnabled && result.BlockedLookups >= 0 ? result.BlockedLookups.ToString() : "—";
+                BlockingHeadlineText.Text = active.Count == 0 ? "Tracker blocking is off" : "Blocking " + string.Join(", ", active);
+                BlockingDetailText.Text = active.Count == 0
+                    ? "Turn on a category below to stop its domains for every app and browser on this PC."
+                    : total + " hosts file entries send these domains nowhere, for every app and browser on this PC.";
+                DnsLoggingButton.Content = result.LoggingEnabled ? "Turn off DNS activity log" : "Turn on DNS activity log";
+                DnsLoggingNoteText.Text = result.LoggingEnabled
+                    ? "Windows is logging DNS lookups, so lookups stopped by your blocklist in the last 24 hours are counted."
+                    : "Turn on the Windows DNS activity log to count how many lookups your blocklist stops.";
+                HostsHealthText.Text = (result.HostsReadOnly ? "The hosts file is read-only, so blocking changes can't be written. " : "") +
+                    (result.ForeignEntryCount == 0 ? "No other entries are in the hosts file." : result.ForeignEntryCount + (result.ForeignEntryCount == 1 ? " entry in the hosts file was" : " entries in the hosts file were") + " added by something else.");
+            };
+            worker.RunWorkerAsync();
+        }
+
+        /// <summary>
+        /// Counts the entries between each category's markers and those outside every section. A
+        /// missing hosts file reads as empty; one that can't be read throws.
+        /// </summary>
+        private static BlockingStatusResult ReadBlockingStatus()
+        {
+            BlockingStatusResult result = new BlockingStatusResult();
+            foreach (string key in BlockingCategoryKeys)
+            {
+                result.Counts[key] = 0;
+            }
+
+            string[] lines = new string[0];
+            if (File.Exists(HostsFilePath))
+            {
+                lines = File.ReadAllLines(HostsFilePath);
+                result.HostsReadOnly = (File.GetAttributes(HostsFilePath) & FileAttributes.ReadOnly) != 0;
+            }
+
+            HashSet<string> blockedDomains = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            string section = null;
+            foreach (string rawLine in lines)
+            {
+                // Markers are compared after Trim, as the removal script does.
+                string line = rawLine.Trim();
+                string begins = BlockingCategoryKeys.FirstOrDefault(key => line == BlockingBeginMarker(key));
+                if (section == null && begins != null)
+                {
+                    section = begins;
+                    continue;
+                }
+                if (section != null && line == BlockingEndMarker(section))
+                {
+                    section = null;
+                    continue;
+                }
+                if (line.Length == 0 || line.StartsWith("#"))
+                {
+                    continue;
+                }
+                if (section == null)
+                {
+                    result.ForeignEntryCount++;
+                    continue;
+                }
+                result.Counts[section]++;
+                string[] fields = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length > 1)
+                {
+                    blockedDomains.Add(fields[1]);
+                }
+            }
+
+            result.LoggingEnabled = IsDnsLoggingEnabled();
+            result.BlockedLookups = -1;
+            if (result.LoggingEnabled)
+            {
+                try
+                {
+                    // Event 3006 is a DNS query; its first property is the name asked for. Each
+                    // name comes once, with how often it was asked in the last 24 hours.
+                    string output = RunPowerShell("Get-WinEvent -FilterHashtable @{LogName='Microsoft-Windows-DNS-Client/Operational'; Id=3006; StartTime=(Get-Date).AddHours(-24)} -ErrorAction SilentlyContinue | ForEach-Object { [string]$_.Properties[0].Value } | Group-Object | ForEach-Object { 'Query=' + $_.Name + '|' + $_.Count }");
+                    int blockedLookups = 0;
+                    using (StringReader reader = new StringReader(output))
+                    {
+                        string line;
+                        while ((line = reader.ReadLine()) != null)
+                        {
+                            string[] parts = line.StartsWith("Query=", StringComparison.OrdinalIgnoreCase) ? line.Substring(6).Split('|') : new string[0];
+                            int count;
+                            if (parts.Length == 2 && blockedDomains.Contains(parts[0].Trim().TrimEnd('.')) && int.TryParse(parts[1], out count))
+                            {
+                                blockedLookups += count;
+                            }
+                        }
+                    }
+                    result.BlockedLookups = blockedLookups;
+                }
+                catch
+                {
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Reads whether the DNS-Client operational channel is on. A channel that can't be read
+        /// counts as off.
+        /// </summary>
+        private static bool IsDnsLoggingEnabled()
+        {
+            try
+            {
+                string output = RunPowerShell("'Enabled=' + (Get-WinEvent -ListLog 'Microsoft-Windows-DNS-Client/Operational' -ErrorAction Stop).IsEnabled");
+                return output.Trim().Equals("Enabled=True", StringComparison.OrdinalIgnoreCase);
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        private static string HostsFilePath
+        {
+            get { return Path.Combine(WindowsDirectory, "System32", "drivers", "etc", "hosts"); }
+        }
+
+        /// <summary>
+        /// The bundled list of a category; any other key has none.
+        /// </summary>
+        private static string[] GetBlockingDomains(string category)
+        {
+            if (category == "Ads") { return AdsBlockList; }
+            if (category == "Trackers") { return TrackersBlockList; }
+            if (category == "Telemetry") { return TelemetryBlockList; }
+            return new string[0];
+        }
+
+        // The markers stand inside PowerShell single-quoted strings, so they hold no single quote.
+        private static string BlockingBeginMarker(string category)
+        {
+            return "# >>> Security tracker blocking: " + category + " (begin)";
+        }
+
+        private static string BlockingEndMarker(string category)
+        {
+            return "# <<< Security tracker blocking: " + category + " (end)";
+        }
+
+        private static string EscapePowerShellSingleQuoted(string value)
+        {
+            return (value ?? string.Empty).Replace("'", "''");
+        }
+
         private void OpenHostsFile_Click(object sender, RoutedEventArgs e)
         {
             try

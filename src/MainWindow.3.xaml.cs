@@ -153,6 +153,117 @@ namespace AegisSecurityUI
             Nav_Click(DashboardNavButton, new RoutedEventArgs());
         }
 
+        private void RefreshDefenderStatus()
+        {
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.DoWork += delegate(object s, DoWorkEventArgs args) { args.Result = ReadDefenderStatus(); };
+            worker.RunWorkerCompleted += delegate(object s, RunWorkerCompletedEventArgs args)
+            {
+                currentDefenderStatus = args.Error == null ? args.Result as DefenderStatus : null;
+                EvaluateProtectionAlerts();
+            };
+            worker.RunWorkerAsync();
+        }
+
+        private static DefenderStatus ReadDefenderStatus()
+        {
+            DefenderStatus status = new DefenderStatus();
+            try
+            {
+                // Network protection, controlled folder access and cloud protection (MAPS
+                // reporting) are printed as their raw mode numbers.
+                string output = RunPowerShell(
+                    "$s = Get-MpComputerStatus -ErrorAction Stop; $p = Get-MpPreference -ErrorAction Stop; " +
+                    "'AntivirusEnabled=' + $s.AntivirusEnabled; 'RealTimeProtectionEnabled=' + $s.RealTimeProtectionEnabled; 'BehaviorMonitorEnabled=' + $s.BehaviorMonitorEnabled; " +
+                    "'TamperProtected=' + $s.IsTamperProtected; 'RunningMode=' + $s.AMRunningMode; " +
+                    "'NetworkProtection=' + [int]$p.EnableNetworkProtection; 'ControlledFolderAccess=' + [int]$p.EnableControlledFolderAccess; 'CloudProtection=' + [int]$p.MAPSReporting");
+                using (StringReader reader = new StringReader(output))
+                {
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        int separator = line.IndexOf('=');
+                        if (separator <= 0)
+                        {
+                            continue;
+                        }
+                        string value = line.Substring(separator + 1).Trim();
+                        bool flag = value.Equals("True", StringComparison.OrdinalIgnoreCase);
+                        int number;
+                        int.TryParse(value, out number);
+                        switch (line.Substring(0, separator))
+                        {
+                            case "AntivirusEnabled": status.AntivirusEnabled = flag; break;
+                            case "RealTimeProtectionEnabled": status.RealTimeProtectionEnabled = flag; break;
+                            case "BehaviorMonitorEnabled": status.BehaviorMonitorEnabled = flag; break;
+                            case "TamperProtected": status.TamperProtected = flag; break;
+                            case "RunningMode": status.RunningMode = value; break;
+                            case "NetworkProtection": status.NetworkProtection = number; break;
+                            case "ControlledFolderAccess": status.ControlledFolderAccess = number; break;
+                            case "CloudProtection": status.CloudProtection = number; break;
+                        }
+                    }
+                }
+                status.Available = true;
+            }
+            catch
+            {
+                status.Available = false;
+            }
+            return status;
+        }
+
+        private void EnableRecommended_Click(object sender, RoutedEventArgs e)
+        {
+            if (securityChangeRunning)
+            {
+                return;
+            }
+            DefenderStatus defender = currentDefenderStatus;
+            if (defender == null || !defender.Available)
+            {
+                MessageBox.Show("Microsoft Defender's status has not been read yet, so recommended protection can't be offered. Try again in a moment.", "Security", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            // Each key is the Set-MpPreference setting that turns its protection on, so the
+            // selected keys make up the command.
+            RecommendedProtectionDialog dialog = new RecommendedProtectionDialog(new[]
+            {
+                new RecommendedProtectionOption { Key = "-DisableRealtimeMonitoring $false", Title = "Real-time protection", Description = "Scans files and programs as they are opened, downloaded or run.", Enabled = defender.RealTimeProtectionEnabled },
+                new RecommendedProtectionOption { Key = "-DisableBehaviorMonitoring $false", Title = "Behavior monitoring", Description = "Watches running programs for suspicious behavior.", Enabled = defender.BehaviorMonitorEnabled },
+                new RecommendedProtectionOption { Key = "-MAPSReporting Advanced", Title = "Cloud-delivered protection", Description = "Asks Microsoft's cloud about new threats for faster detection.", Enabled = defender.CloudProtection > 0 },
+                new RecommendedProtectionOption { Key = "-EnableNetworkProtection Enabled", Title = "Network protection", Description = "Blocks connections to dangerous websites and domains in every app.", Enabled = defender.NetworkProtection == 1 },
+                new RecommendedProtectionOption { Key = "-EnableControlledFolderAccess Enabled", Title = "Controlled folder access (ransomware protection)", Description = "Stops untrusted apps from changing files in protected folders.", Enabled = defender.ControlledFolderAccess == 1 }
+            }) { Owner = this };
+            if (dialog.ShowDialog() != true || dialog.SelectedKeys.Count == 0)
+            {
+                return;
+            }
+
+            string script = "Set-MpPreference " + string.Join(" ", dialog.SelectedKeys);
+            int count = dialog.SelectedKeys.Count;
+            securityChangeRunning = true;
+            EnableRecommendedButton.IsEnabled = false;
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.DoWork += delegate { RunElevatedPowerShell(script); };
+            worker.RunWorkerCompleted += delegate(object s, RunWorkerCompletedEventArgs args)
+            {
+                securityChangeRunning = false;
+                EnableRecommendedButton.IsEnabled = true;
+                if (args.Error == null)
+                {
+                    ShowAppNotification("Recommended protection", count + (count == 1 ? " protection was" : " protections were") + " enabled.", false);
+                }
+                else
+                {
+                    MessageBox.Show("The recommended protection was not enabled. Administrator approval may have been cancelled.\n\n" + args.Error.Message, "Security", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+                RefreshDefenderStatus();
+            };
+            worker.RunWorkerAsync();
+        }
+
         #endregion
 
         #region Clipboard Guard
@@ -174,6 +285,15 @@ namespace AegisSecurityUI
             catch { }
             clipboardAutoClearTimer = new System.Windows.Threading.DispatcherTimer();
             clipboardAutoClearTimer.Tick += ClipboardAutoClearTimer_Tick;
+            ApplyPreferencesToControls();
+        }
+
+        /// <summary>
+        /// Puts the saved preferences into the controls that read them, at start and after an
+        /// import.
+        /// </summary>
+        private void ApplyPreferencesToControls()
+        {
             // This flag stops the toggle and combo change handlers from saving preferences and
             // re-arming the timer while the controls are filled from saved values.
             updatingClipboardUi = true;
@@ -186,6 +306,7 @@ namespace AegisSecurityUI
             updatingClipboardUi = false;
             ApplyClipboardStatus();
             ArmClipboardAutoClearTimer();
+            RefreshAegisCoreLoggingStatus();
         }
 
         private void ShutdownClipboardGuard()

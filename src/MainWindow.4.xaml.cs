@@ -315,6 +315,70 @@ namespace AegisSecurityUI
                 a.ExecutablePath.IndexOf(search, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
         }
 
+        private void RenderAegisCoreRows(List<AegisCoreApp> apps)
+        {
+            AegisCoreListPanel.Children.Clear();
+            if (apps.Count == 0)
+            {
+                AegisCoreListPanel.Children.Add(new TextBlock { Text = "No app matches your search.", Foreground = new SolidColorBrush(Color.FromRgb(155, 166, 186)) });
+                return;
+            }
+
+            int totalChecks;
+            // Keyed by process name without extension, as in FilterAegisCoreApps.
+            Dictionary<string, ConnectionHistoryService.ProcessActivity> history = ConnectionHistoryService.GetTopProcesses(TimeSpan.FromDays(1), 200, out totalChecks)
+                .ToDictionary(p => p.ProcessName, StringComparer.OrdinalIgnoreCase);
+            foreach (AegisCoreApp app in apps)
+            {
+                Grid row = new Grid { Margin = new Thickness(0, 7, 0, 7) };
+                row.ColumnDefinitions.Add(new ColumnDefinition());
+                row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+
+                Color tierColor = app.WatchTier == "Verified" ? Color.FromRgb(93, 225, 206)
+                    : app.WatchTier == "Unsigned" ? Color.FromRgb(249, 198, 106)
+                    : app.WatchTier == "Watch" ? Color.FromRgb(255, 93, 117)
+                    : Color.FromRgb(148, 158, 174);
+                StackPanel title = new StackPanel { Orientation = Orientation.Horizontal };
+                title.Children.Add(new TextBlock { Text = app.ProcessName, Foreground = Brushes.White, FontWeight = FontWeights.SemiBold });
+                title.Children.Add(new Border
+                {
+                    Background = new SolidColorBrush(Color.FromArgb(40, tierColor.R, tierColor.G, tierColor.B)),
+                    CornerRadius = new CornerRadius(6),
+                    Padding = new Thickness(6, 1, 6, 1),
+                    Margin = new Thickness(8, 0, 0, 0),
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Child = new TextBlock { Text = (app.WatchTier ?? "Unsigned").ToUpperInvariant(), Foreground = new SolidColorBrush(tierColor), FontSize = 9, FontWeight = FontWeights.Bold }
+                });
+
+                List<string> lines = new List<string> { app.ExecutablePath + (string.IsNullOrEmpty(app.Publisher) ? "" : "  ·  " + app.Publisher) };
+                if (app.RecentEndpoints.Count > 0) lines.Add("Recent: " + string.Join(", ", app.RecentEndpoints));
+                ConnectionHistoryService.ProcessActivity activity;
+                lines.Add(history.TryGetValue(Path.GetFileNameWithoutExtension(app.ProcessName), out activity) && activity.LastSeen.HasValue
+                    ? "Seen in " + activity.ChecksSeen + " of " + totalChecks + " checks in the last day, last " + FormatRelativeTime(activity.LastSeen.Value)
+                    : "Not seen in the last day's checks");
+                StackPanel text = new StackPanel();
+                text.Children.Add(title);
+                foreach (string line in lines)
+                    text.Children.Add(new TextBlock { Text = line, Foreground = new SolidColorBrush(Color.FromRgb(155, 166, 186)), FontSize = 10.5, Margin = new Thickness(0, 3, 10, 0), TextTrimming = TextTrimming.CharacterEllipsis });
+                if (app.BlockedAttempts24h > 0)
+                    text.Children.Add(new TextBlock { Text = app.BlockedAttempts24h + " blocked attempts (24h): " + string.Join(", ", app.RecentBlockedAttempts), Foreground = new SolidColorBrush(Color.FromRgb(255, 93, 117)), FontSize = 10.5, Margin = new Thickness(0, 3, 10, 0), TextTrimming = TextTrimming.CharacterEllipsis });
+                row.Children.Add(text);
+
+                TextBlock state = new TextBlock
+                {
+                    Text = app.IsBlocked ? "BLOCKED" : app.IsEstablished ? "CONNECTED" : app.IsListening ? "LISTENING" : "IDLE",
+                    Foreground = new SolidColorBrush(app.IsBlocked ? Color.FromRgb(255, 93, 117) : app.IsEstablished || app.IsListening ? Color.FromRgb(93, 225, 206) : Color.FromRgb(148, 158, 174)),
+                    FontSize = 9,
+                    FontWeight = FontWeights.Bold,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+                Grid.SetColumn(state, 1);
+                row.Children.Add(state);
+                AegisCoreListPanel.Children.Add(row);
+                AegisCoreListPanel.Children.Add(new Border { Height = 1, Background = new SolidColorBrush(Color.FromRgb(36, 45, 59)) });
+            }
+        }
+
         /// <summary>
         /// Values are truncated, not rounded. For example, 90 minutes gives "1h ago" and 47 hours
         /// gives "1d ago". A future time gives a negative span, which shows "just now".

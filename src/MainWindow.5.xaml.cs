@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -235,6 +236,221 @@ namespace AegisSecurityUI
 
             // This refresh also runs when removal failed or was cancelled.
             RefreshQuarantineStatus();
+        }
+
+        private void RefreshQuarantineStatus()
+        {
+            if (quarantineRefreshRunning)
+                return;
+
+            quarantineRefreshRunning = true;
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.DoWork += delegate(object workerSender, DoWorkEventArgs workerArgs) { workerArgs.Result = ReadThreatStatus(); };
+            worker.RunWorkerCompleted += delegate(object workerSender, RunWorkerCompletedEventArgs workerArgs)
+            {
+                quarantineRefreshRunning = false;
+                ThreatStatus status = (workerArgs.Error == null ? workerArgs.Result as ThreatStatus : null) ?? new ThreatStatus();
+                ActiveThreatCountText.Text = status.Available ? status.Active.ToString() : "—";
+                QuarantinedFileCountText.Text = status.QuarantineAvailable ? status.QuarantineFiles.Count.ToString() : "—";
+                LastDetectionText.Text = FormatDashboardTimestamp(status.LastDetection, "Never");
+                RemoveAllThreatsButton.IsEnabled = status.Available && status.Active > 0;
+                QuarantineItemsPanel.Children.Clear();
+                if (!status.Available || status.Detections.Count == 0)
+                {
+                    QuarantineItemsPanel.Children.Add(new TextBlock
+                    {
+                        Text = status.Available ? "Microsoft Defender has no detections on record." : "Microsoft Defender's detections could not be read.",
+                        Foreground = new SolidColorBrush(status.Available ? Color.FromRgb(155, 166, 186) : Color.FromRgb(249, 198, 106)),
+                        TextWrapping = TextWrapping.Wrap
+                    });
+                }
+
+                foreach (DetectionItem item in status.Detections)
+                {
+                    ThreatSeverity severity = GetThreatSeverity(item.Name);
+                    Grid row = new Grid { Margin = new Thickness(0, 6, 0, 6) };
+                    row.ColumnDefinitions.Add(new ColumnDefinition());
+                    row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+
+                    StackPanel details = new StackPanel();
+                    details.Children.Add(new TextBlock { Text = item.Name, Foreground = Brushes.White, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
+                    details.Children.Add(new TextBlock
+                    {
+                        Text = (string.IsNullOrEmpty(item.File) ? item.Process : item.File) + "  ·  " + FormatDashboardTimestamp(item.Time, item.Time) + "  ·  " + item.StatusText,
+                        Foreground = new SolidColorBrush(Color.FromRgb(155, 166, 186)),
+                        FontSize = 10,
+                        Margin = new Thickness(0, 3, 10, 0),
+                        TextTrimming = TextTrimming.CharacterEllipsis
+                    });
+
+                    Border badge = new Border
+                    {
+                        Background = new SolidColorBrush(severity.BackgroundColor),
+                        BorderBrush = new SolidColorBrush(severity.BorderColor),
+                        BorderThickness = new Thickness(1),
+                        CornerRadius = new CornerRadius(5),
+                        Padding = new Thickness(6, 1, 6, 1),
+                        VerticalAlignment = VerticalAlignment.Center,
+                        Child = new TextBlock { Text = severity.Label, Foreground = new SolidColorBrush(severity.Color), FontSize = 10, FontWeight = FontWeights.Bold }
+                    };
+
+                    Grid.SetColumn(badge, 1);
+                    row.Children.Add(details);
+                    row.Children.Add(badge);
+                    QuarantineItemsPanel.Children.Add(row);
+                }
+
+                RenderQuarantineFiles(status);
+            };
+            worker.RunWorkerAsync();
+        }
+
+        private static ThreatStatus ReadThreatStatus()
+        {
+            ThreatStatus status = new ThreatStatus();
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+                status.Elevated = new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+
+            try
+            {
+                // One Detection= line per detection, newest first and at most 20: time, threat
+                // name, status, the first file it named (without its "file:_" prefix) and the
+                // process. Pipes and line breaks are removed so each line splits cleanly on '|'.
+                string output = RunPowerShell(
+                    "$names = @{}; $active = 0; foreach ($t in @(Get-MpThreat -ErrorAction Stop)) { $names[[string]$t.ThreatID] = $t.ThreatName; if ($t.IsActive) { $active++ } }; " +
+                    "$detections = @(Get-MpThreatDetection -ErrorAction Stop | Sort-Object InitialDetectionTime -Descending); " +
+                    "$states = @{1='Detected'; 2='Cleaned'; 3='Quarantined'; 4='Removed'; 5='Allowed'; 6='Blocked'; 102='Quarantine failed'; 103='Removal failed'; 104='Allow failed'; 105='Abandoned'; 107='Block failed'}; " +
+                    "'Total=' + $detections.Count; 'Active=' + $active; if ($detections.Count -gt 0) { 'LastDetection=' + $detections[0].InitialDetectionTime.ToString('o') }; " +
+                    "$detections | Select-Object -First 20 | ForEach-Object { 'Detection=' + $_.InitialDetectionTime.ToString('o') + '|' + ([string]$names[[string]$_.ThreatID] -replace '[|\r\n]',' ') + '|' + $states[[int]$_.ThreatStatusID] + '|' + ((@($_.Resources) | Select-Object -First 1) -replace '^[a-z]+:_','' -replace '[|\r\n]',' ') + '|' + ([string]$_.ProcessName -replace '[|\r\n]',' ') }");
+                using (StringReader reader = new StringReader(output))
+                {
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        int value;
+                        if (line.StartsWith("Total=", StringComparison.OrdinalIgnoreCase) && int.TryParse(line.Substring(6).Trim(), out value))
+                            status.Total = value;
+                        else if (line.StartsWith("Active=", StringComparison.OrdinalIgnoreCase) && int.TryParse(line.Substring(7).Trim(), out value))
+                            status.Active = value;
+                        else if (line.StartsWith("LastDetection=", StringComparison.OrdinalIgnoreCase))
+                            status.LastDetection = line.Substring(14).Trim();
+                        else if (line.StartsWith("Detection=", StringComparison.OrdinalIgnoreCase))
+                        {
+                            string[] parts = line.Substring(10).Split('|');
+                            if (parts.Length >= 5)
+                                status.Detections.Add(new DetectionItem
+                                {
+                                    Time = parts[0].Trim(),
+                                    Name = string.IsNullOrWhiteSpace(parts[1]) ? "Unknown threat" : parts[1].Trim(),
+                                    StatusText = parts[2].Trim(),
+                                    File = parts[3].Trim(),
+                                    Process = parts[4].Trim()
+                                });
+                        }
+                    }
+                }
+                status.Available = true;
+            }
+            catch
+            {
+                status.Available = false;
+            }
+
+            // Defender lists its quarantine only to an elevated caller.
+            if (status.Elevated)
+            {
+                try
+                {
+                    OperationResult result = RunDefenderCommand(FindDefenderCommand(), "-Restore -ListAll");
+                    // The listing names a threat on a "ThreatName = ..." line, then each of its
+                    // files on a "file:<path> quarantined at <time>" line.
+                    string threatName = null;
+                    using (StringReader reader = new StringReader(result.Message ?? string.Empty))
+                    {
+                        string line;
+                        while ((line = reader.ReadLine()) != null)
+                        {
+                            string trimmed = line.Trim();
+                            if (trimmed.StartsWith("ThreatName", StringComparison.OrdinalIgnoreCase) && trimmed.Contains("="))
+                                threatName = trimmed.Substring(trimmed.IndexOf('=') + 1).Trim();
+                            else if (trimmed.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
+                            {
+                                string path = trimmed.Substring(5);
+                                int quarantinedAt = path.LastIndexOf(" quarantined at ", StringComparison.OrdinalIgnoreCase);
+                                status.QuarantineFiles.Add(new QuarantineFile { ThreatName = threatName, Path = (quarantinedAt >= 0 ? path.Substring(0, quarantinedAt) : path).Trim() });
+                            }
+                        }
+                    }
+                    status.QuarantineAvailable = result.ExitCode == 0;
+                }
+                catch
+                {
+                    status.QuarantineAvailable = false;
+                }
+            }
+            return status;
+        }
+
+        /// <summary>
+        /// MpCmdRun.exe of the newest platform folder, else the one under Program Files, else null.
+        /// </summary>
+        private static string FindDefenderCommand()
+        {
+            string platform = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Microsoft", "Windows Defender", "Platform");
+            if (Directory.Exists(platform))
+            {
+                string newest = Directory.GetDirectories(platform)
+                    .Where(folder => File.Exists(Path.Combine(folder, "MpCmdRun.exe")))
+                    .OrderByDescending(folder => { Version version; return Version.TryParse(Path.GetFileName(folder).Split('-')[0], out version) ? version : new Version(); })
+                    .FirstOrDefault();
+                if (newest != null)
+                    return Path.Combine(newest, "MpCmdRun.exe");
+            }
+            string programFiles = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Windows Defender", "MpCmdRun.exe");
+            return File.Exists(programFiles) ? programFiles : null;
+        }
+
+        private static OperationResult RunDefenderCommand(string executable, string arguments)
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo { FileName = executable, Arguments = arguments, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
+            using (Process process = Process.Start(startInfo))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return new OperationResult { ExitCode = process.ExitCode, Message = output };
+            }
+        }
+
+        private void RestartAsAdministrator_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                // The new copy waits for this one to exit instead of only signalling it.
+                Process.Start(new ProcessStartInfo { FileName = Process.GetCurrentProcess().MainModule.FileName, Arguments = "--wait-for-instance", UseShellExecute = true, Verb = "runas" });
+            }
+            catch (Exception error)
+            {
+                MessageBox.Show(
+                    "Security was not restarted as administrator. Administrator approval may have been cancelled.\n\n" + error.Message,
+                    "Security",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Information);
+                return;
+            }
+            allowApplicationExit = true;
+            Close();
+        }
+
+        private void OpenShellTarget(string target)
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo { FileName = target, UseShellExecute = true });
+            }
+            catch
+            {
+                MessageBox.Show("Windows could not open that settings page.", "Security", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
         }
 
         private void RefreshDevicePrivacy_Click(object sender, RoutedEventArgs e)

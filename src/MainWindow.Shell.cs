@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
@@ -133,6 +134,56 @@ namespace AegisSecurityUI
         {
             RefreshNetworkStatus();
             RefreshSecureDnsStatus();
+        }
+
+        private void RefreshNetworkStatus()
+        {
+            if (networkRefreshRunning) return;
+            networkRefreshRunning = true;
+
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.DoWork += (s, e) =>
+            {
+                e.Result = ReadNetworkStatus();
+            };
+            worker.RunWorkerCompleted += (s, e) =>
+            {
+                networkRefreshRunning = false;
+                // A failed read leaves no status; the card then shows that no adapter was found.
+                currentNetworkStatus = e.Error == null ? e.Result as NetworkStatus : null;
+                ApplyDnsProviderCard(currentNetworkStatus ?? new NetworkStatus());
+                EvaluateProtectionAlerts();
+            };
+            worker.RunWorkerAsync();
+        }
+
+        private static NetworkStatus ReadNetworkStatus()
+        {
+            // The adapter is the connected one holding the IPv4 default route. Only DNS servers set
+            // by hand are read (the NameServer registry values); servers handed out by DHCP are not,
+            // so an empty list means automatic DNS.
+            string output = RunPowerShell(
+                "$c = Get-NetIPConfiguration -ErrorAction SilentlyContinue | Where-Object { $_.IPv4DefaultGateway -and $_.NetAdapter.Status -eq 'Up' } | Select-Object -First 1; " +
+                "if ($c) { 'InterfaceIndex=' + $c.InterfaceIndex; $ns = foreach ($k in 'Tcpip','Tcpip6') { (Get-ItemProperty ('HKLM:\\SYSTEM\\CurrentControlSet\\Services\\' + $k + '\\Parameters\\Interfaces\\' + $c.NetAdapter.InterfaceGuid) -Name NameServer -ErrorAction SilentlyContinue).NameServer }; 'DnsServers=' + ((@($ns) -split '[ ,]' | Where-Object { $_ }) -join ',') }; " +
+                "$profiles = @(Get-NetFirewallProfile -ErrorAction SilentlyContinue); 'FirewallProfiles=' + $profiles.Count; 'FirewallEnabledProfiles=' + @($profiles | Where-Object { $_.Enabled -eq 'True' }).Count");
+            NetworkStatus status = new NetworkStatus();
+            using (StringReader reader = new StringReader(output))
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    int count;
+                    if (line.StartsWith("InterfaceIndex=", StringComparison.OrdinalIgnoreCase))
+                        status.InterfaceIndex = line.Substring(15).Trim();
+                    else if (line.StartsWith("DnsServers=", StringComparison.OrdinalIgnoreCase))
+                        status.DnsServers = line.Substring(11).Trim();
+                    else if (line.StartsWith("FirewallProfiles=", StringComparison.OrdinalIgnoreCase) && int.TryParse(line.Substring(17).Trim(), out count))
+                        status.FirewallProfiles = count;
+                    else if (line.StartsWith("FirewallEnabledProfiles=", StringComparison.OrdinalIgnoreCase) && int.TryParse(line.Substring(24).Trim(), out count))
+                        status.FirewallEnabledProfiles = count;
+                }
+            }
+            return status;
         }
 
         private void ApplyDnsProviderCard(NetworkStatus status)
@@ -394,6 +445,65 @@ namespace AegisSecurityUI
                     };
             }
             aegisCoreAutoRefreshTimer.Start();
+        }
+
+        private void RefreshOpenPorts()
+        {
+            if (openPortsRefreshRunning) return;
+            openPortsRefreshRunning = true;
+
+            BackgroundWorker worker = new BackgroundWorker();
+            worker.DoWork += (s, e) =>
+            {
+                e.Result = ReadOpenPortRules();
+            };
+            worker.RunWorkerCompleted += (s, e) =>
+            {
+                openPortsRefreshRunning = false;
+                List<OpenPortRule> rules = e.Error == null ? e.Result as List<OpenPortRule> : null;
+                AegisCorePortsListPanel.Children.Clear();
+                if (rules == null || rules.Count == 0)
+                {
+                    AegisCorePortsListPanel.Children.Add(new TextBlock
+                    {
+                        Text = rules == null ? "Open-port rules could not be read." : "No ports are opened by your rules.",
+                        Foreground = new SolidColorBrush(rules == null ? Color.FromRgb(249, 198, 106) : Color.FromRgb(155, 166, 186))
+                    });
+                    return;
+                }
+
+                foreach (OpenPortRule rule in rules)
+                {
+                    Grid row = new Grid { Margin = new Thickness(0, 5, 0, 5) };
+                    row.ColumnDefinitions.Add(new ColumnDefinition());
+                    row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                    row.Children.Add(new TextBlock { Text = "Port " + rule.Port + " · " + rule.Protocol, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center });
+                    TextBlock name = new TextBlock { Text = rule.RuleName, Foreground = new SolidColorBrush(Color.FromRgb(155, 166, 186)), FontSize = 11, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+                    Grid.SetColumn(name, 1);
+                    row.Children.Add(name);
+                    AegisCorePortsListPanel.Children.Add(row);
+                }
+            };
+            worker.RunWorkerAsync();
+        }
+
+        private static List<OpenPortRule> ReadOpenPortRules()
+        {
+            // One Rule= line per firewall rule named with the port-rule prefix: name, protocol and
+            // local port(s).
+            string output = RunPowerShell("Get-NetFirewallRule -ErrorAction Stop | Where-Object { $_.DisplayName.StartsWith('" + EscapePowerShellSingleQuoted(AegisCorePortRulePrefix) + "') } | ForEach-Object { $f = $_ | Get-NetFirewallPortFilter; 'Rule=' + ($_.DisplayName -replace '[|\r\n]',' ') + '|' + $f.Protocol + '|' + (@($f.LocalPort) -join ',') }");
+            List<OpenPortRule> rules = new List<OpenPortRule>();
+            using (StringReader reader = new StringReader(output))
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    string[] parts = line.StartsWith("Rule=", StringComparison.OrdinalIgnoreCase) ? line.Substring(5).Split('|') : new string[0];
+                    if (parts.Length >= 3)
+                        rules.Add(new OpenPortRule { RuleName = parts[0].Trim(), Protocol = parts[1].Trim(), Port = parts[2].Trim() });
+                }
+            }
+            return rules;
         }
 
         private void StopAegisCoreAutoRefresh()

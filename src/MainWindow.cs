@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -10,6 +11,7 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Security.Policy;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows;
@@ -260,6 +262,88 @@ namespace AegisSecurityUI
             catch (Exception ex) { result.Error = ex.Message; }
             finally { try { if (File.Exists(script)) File.Delete(script); } catch {} try { if (File.Exists(output)) File.Delete(output); } catch {} }
             return result;
+        }
+
+        /// <summary>
+        /// Runs a read-only script hidden and unelevated, and returns what it printed. A PowerShell
+        /// that can't start or exits non-zero throws, which the readers take as unavailable.
+        /// </summary>
+        private static string RunPowerShell(string script)
+        {
+            // -EncodedCommand takes the script as Base64 of UTF-16LE, so its quotes reach
+            // PowerShell untouched. Output is switched to UTF-8 to match how it is read.
+            string encoded = Convert.ToBase64String(Encoding.Unicode.GetBytes("[Console]::OutputEncoding = [Text.Encoding]::UTF8\r\n" + script));
+            ProcessStartInfo startInfo = new ProcessStartInfo { FileName = "powershell.exe", Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand " + encoded, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
+            using (Process process = Process.Start(startInfo))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    throw new InvalidOperationException("PowerShell exited with code " + process.ExitCode + ".");
+                }
+                return output;
+            }
+        }
+
+        /// <summary>
+        /// Runs a script elevated the way RunDriverInstall does, stopping at its first error. A
+        /// cancelled approval arrives as Win32Exception; a non-zero exit throws too.
+        /// </summary>
+        private static void RunElevatedPowerShell(string script)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "aegis-elevated-" + Guid.NewGuid().ToString("N") + ".ps1");
+            File.WriteAllText(path, "$ErrorActionPreference = 'Stop'\r\n" + script, new UTF8Encoding(false));
+            try
+            {
+                ProcessStartInfo startInfo = new ProcessStartInfo { FileName = "powershell.exe", Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -File " + QuoteArgument(path), UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden };
+                using (Process process = Process.Start(startInfo))
+                {
+                    if (process == null)
+                    {
+                        throw new InvalidOperationException("Windows could not start the elevated PowerShell.");
+                    }
+                    process.WaitForExit();
+                    if (process.ExitCode != 0)
+                    {
+                        throw new InvalidOperationException("The elevated PowerShell reported an error (exit code " + process.ExitCode + ").");
+                    }
+                }
+            }
+            finally
+            {
+                try { File.Delete(path); } catch { }
+            }
+        }
+
+        /// <summary>
+        /// Wraps one argument in double quotes. Backslashes in front of a quote, or at the end, are
+        /// doubled so they can't escape it, and each quote gets its own backslash.
+        /// </summary>
+        private static string QuoteArgument(string value)
+        {
+            string escaped = Regex.Replace(value ?? string.Empty, @"(\\*)""", @"$1$1\""");
+            return "\"" + Regex.Replace(escaped, @"(\\+)$", "$1$1") + "\"";
+        }
+
+        /// <summary>
+        /// Reads a round-trip ("O") or Windows Update ("yyyy-MM-dd HH:mm:ss", UTC) time and gives
+        /// "Today at 3:04 PM", "Yesterday at 3:04 PM" or "4 Mar 2026"; each still reads right with
+        /// its first letter lowercased. Empty or unparsable input gives the fallback.
+        /// </summary>
+        private static string FormatDashboardTimestamp(string value, string fallback)
+        {
+            DateTime time;
+            string text = (value ?? string.Empty).Trim();
+            if (!DateTime.TryParseExact(text, "O", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out time) &&
+                !DateTime.TryParseExact(text, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out time))
+            {
+                return fallback;
+            }
+            if (time.Kind == DateTimeKind.Utc) time = time.ToLocalTime();
+            if (time.Date == DateTime.Today) return "Today at " + time.ToString("h:mm tt");
+            if (time.Date == DateTime.Today.AddDays(-1)) return "Yesterday at " + time.ToString("h:mm tt");
+            return time.ToString("d MMM yyyy");
         }
 
         private void OpenDeviceManager_Click(object sender, RoutedEventArgs e)

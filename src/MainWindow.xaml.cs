@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
@@ -16,6 +19,7 @@ using System.Windows.Resources;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Web.Script.Serialization;
+using Forms = System.Windows.Forms;
 
 namespace AegisSecurityUI
 {
@@ -169,11 +173,23 @@ namespace AegisSecurityUI
         private AegisCoreStatus currentAegisCoreStatus;
         private DispatcherTimer aegisCoreAutoRefreshTimer;
         private bool aegisCorePortActionRunning;
+        private bool openPortsRefreshRunning;
         private DispatcherTimer dashboardLiveRefreshTimer;
         private bool devicePrivacyRefreshRunning;
         private ConsentStoreStatus currentCameraConsent;
         private ConsentStoreStatus currentMicConsent;
         private bool shredRunning;
+        private readonly List<string> shredderSelection = new List<string>();
+        private DateTime lastConnectionSampleRecordedAt;
+        /// <summary>
+        /// settings.ini sits beside crash-logs in the per-user folder; AutoUpdateService reads its
+        /// ReleaseChannel line.
+        /// </summary>
+        private static readonly string PreferencesPath = System.IO.Path.Combine(
+            System.IO.Path.GetDirectoryName(CrashLogService.LogDirectory),
+            "settings.ini");
+        private readonly Dictionary<string, string> preferences = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private bool settingsLoading;
         /// <summary>
         /// Each of these fields is bound by name to an x:Name in MainWindow.xaml. Renaming one side
         /// without the other makes the field stay null at run time.
@@ -182,14 +198,11 @@ namespace AegisSecurityUI
         internal System.Windows.Controls.Grid TitleBar;
         internal System.Windows.Controls.TextBlock SystemStatusText;
         internal System.Windows.Controls.Border SidebarBorder;
-        internal System.Windows.Controls.Button DashboardNavButton;
-        internal System.Windows.Controls.Button AegisCoreNavButton;
         internal System.Windows.Controls.Expander ProtectionSidebarGroup;
         internal System.Windows.Controls.Button ScansNavButton;
         internal System.Windows.Controls.Button QuarantineNavButton;
         internal System.Windows.Controls.Button ActivityNavButton;
         internal System.Windows.Controls.Expander PrivacyNetworkSidebarGroup;
-        internal System.Windows.Controls.Button NetworkNavButton;
         internal System.Windows.Controls.Button BlockingNavButton;
         internal System.Windows.Controls.Expander SystemSidebarGroup;
         internal System.Windows.Controls.Expander ToolsSidebarGroup;
@@ -197,7 +210,6 @@ namespace AegisSecurityUI
         internal System.Windows.Shapes.Ellipse SidebarProfileAvatar;
         internal System.Windows.Controls.TextBlock SidebarProfileInitial;
         internal System.Windows.Controls.TextBlock SidebarProfileName;
-        internal System.Windows.Controls.ScrollViewer DashboardView;
         internal System.Windows.Controls.TextBlock PageTitle;
         internal System.Windows.Controls.TextBlock PageSubtitle;
         internal System.Windows.Controls.Button QuickScanButton;
@@ -215,8 +227,6 @@ namespace AegisSecurityUI
         internal System.Windows.Controls.TextBlock DashTamperText;
         internal System.Windows.Controls.TextBlock DashThreatCountText;
         internal System.Windows.Controls.TextBlock DashThreatDetailText;
-        internal System.Windows.Controls.TextBlock DashBlockingCountText;
-        internal System.Windows.Controls.TextBlock DashBlockingDetailText;
         internal System.Windows.Controls.TextBlock DashEventCountText;
         internal System.Windows.Controls.CheckBox DashboardMalwareToggle;
         internal System.Windows.Controls.CheckBox DashboardNetworkToggle;
@@ -252,7 +262,6 @@ namespace AegisSecurityUI
         internal System.Windows.Controls.TextBlock BehaviorStatusText;
         internal System.Windows.Controls.Border SecurityAuditPanel;
         internal System.Windows.Controls.TextBlock AuditScoreText;
-        internal System.Windows.Controls.Button EnableRecommendedButton;
         internal System.Windows.Controls.Button ExportAuditButton;
         internal System.Windows.Controls.StackPanel AuditResultsPanel;
         internal System.Windows.Controls.ScrollViewer ScansView;
@@ -276,7 +285,6 @@ namespace AegisSecurityUI
         internal System.Windows.Controls.Button MidweekQuickScheduleButton;
         internal System.Windows.Controls.Button WeekendFullScheduleButton;
         internal System.Windows.Controls.StackPanel ExclusionsListPanel;
-        internal System.Windows.Controls.ScrollViewer NetworkView;
         internal System.Windows.Controls.TextBlock NetworkSecurityText;
         internal System.Windows.Controls.TextBlock NetworkNameText;
         internal System.Windows.Controls.TextBlock NetworkAddressText;
@@ -296,61 +304,16 @@ namespace AegisSecurityUI
         internal System.Windows.Controls.CheckBox FirewallStatusToggle;
         internal System.Windows.Controls.CheckBox PublicFirewallStatusToggle;
         internal System.Windows.Controls.TextBlock NetworkProtectionProfileText;
-        internal System.Windows.Controls.Button DnsCloudflareButton;
-        internal System.Windows.Controls.Button DnsMullvadButton;
-        internal System.Windows.Controls.Button DnsAdGuardButton;
-        internal System.Windows.Controls.Button DnsAutomaticButton;
-        internal System.Windows.Controls.TextBox DnsCustomPrimaryBox;
-        internal System.Windows.Controls.TextBox DnsCustomSecondaryBox;
-        internal System.Windows.Controls.TextBlock DnsProviderCurrentText;
-        internal System.Windows.Controls.StackPanel SecureDnsWindowsPanel;
-        internal System.Windows.Controls.StackPanel SecureDnsBrowserPanel;
-        internal System.Windows.Controls.ScrollViewer AegisCoreView;
-        internal System.Windows.Controls.TextBlock AegisCoreHeadlineText;
-        internal System.Windows.Controls.TextBlock AegisCoreDetailText;
-        internal System.Windows.Controls.TextBlock AegisCoreMonitoredCountText;
-        internal System.Windows.Controls.TextBlock AegisCoreBlockedCountText;
-        internal System.Windows.Controls.TextBox AegisCoreSearchBox;
-        internal System.Windows.Controls.TextBlock AegisCoreSearchHint;
-        internal System.Windows.Controls.StackPanel AegisCoreListPanel;
-        internal System.Windows.Shapes.Ellipse AegisCoreLoggingStatusDot;
-        internal System.Windows.Controls.TextBlock AegisCoreLoggingStatusText;
-        internal System.Windows.Controls.Button AegisCoreEnableLoggingButton;
-        internal System.Windows.Controls.Button AegisCoreCheckAttemptsButton;
-        internal System.Windows.Controls.StackPanel AegisCoreBlockedAttemptsResultsPanel;
-        internal System.Windows.Controls.TextBlock AegisCoreBlockedAttemptsCheckedAtText;
-        internal System.Windows.Controls.StackPanel AegisCoreBlockedAttemptsListPanel;
-        internal System.Windows.Controls.TextBlock AegisCoreRemoteHostsText;
-        internal System.Windows.Controls.StackPanel AegisCoreListeningPortsPanel;
         internal System.Windows.Controls.TextBox AegisCorePortNumberBox;
         internal System.Windows.Controls.ComboBox AegisCorePortProtocolCombo;
         internal System.Windows.Controls.Button AegisCoreOpenPortButton;
         internal System.Windows.Controls.TextBlock AegisCorePortStatusText;
-        internal System.Windows.Controls.StackPanel AegisCorePortsListPanel;
-        internal System.Windows.Controls.ScrollViewer QuarantineView;
         internal System.Windows.Controls.TextBlock QuarantineCountText;
         internal System.Windows.Controls.Border ActiveThreatsCard;
         internal System.Windows.Controls.TextBlock ActiveThreatsLabelText;
-        internal System.Windows.Controls.TextBlock ActiveThreatCountText;
-        internal System.Windows.Controls.TextBlock QuarantinedFileCountText;
-        internal System.Windows.Controls.TextBlock LastDetectionText;
-        internal System.Windows.Controls.StackPanel QuarantineItemsPanel;
-        internal System.Windows.Controls.StackPanel QuarantineFilesPanel;
-        internal System.Windows.Controls.Button RemoveAllThreatsButton;
-        internal System.Windows.Controls.ScrollViewer BlockingView;
-        internal System.Windows.Controls.TextBlock BlockingHeadlineText;
-        internal System.Windows.Controls.TextBlock BlockingDetailText;
-        internal System.Windows.Controls.TextBlock BlockedDomainCountText;
-        internal System.Windows.Controls.TextBlock BlockedTodayCountText;
-        internal System.Windows.Controls.CheckBox BlockAdsToggle;
-        internal System.Windows.Controls.CheckBox BlockTrackersToggle;
-        internal System.Windows.Controls.CheckBox BlockTelemetryToggle;
-        internal System.Windows.Controls.Button DnsLoggingButton;
-        internal System.Windows.Controls.TextBlock DnsLoggingNoteText;
         internal System.Windows.Controls.Border HostsHealthCard;
         internal System.Windows.Controls.Border HostsHealthIconBorder;
         internal System.Windows.Controls.Control HostsHealthIcon;
-        internal System.Windows.Controls.TextBlock HostsHealthText;
         internal System.Windows.Controls.ScrollViewer StartupView;
         internal System.Windows.Controls.TextBlock StartupHeadlineText;
         internal System.Windows.Controls.TextBlock StartupDetailText;
@@ -362,46 +325,7 @@ namespace AegisSecurityUI
         internal System.Windows.Controls.TextBlock StartupBootTimeText;
         internal System.Windows.Controls.TextBlock StartupBootDetailText;
         internal System.Windows.Controls.StackPanel StartupItemsPanel;
-        internal System.Windows.Controls.ScrollViewer DevicePrivacyView;
-        internal System.Windows.Controls.Button DisableBothButton;
-        internal System.Windows.Controls.Border DevicePrivacyHeroBadge;
-        internal System.Windows.Controls.TextBlock DevicePrivacyHeadlineText;
-        internal System.Windows.Controls.TextBlock DevicePrivacyDetailText;
-        internal System.Windows.Controls.TextBlock CameraAllowedCountText;
-        internal System.Windows.Controls.TextBlock MicAllowedCountText;
-        internal System.Windows.Controls.TextBlock CameraGlobalText;
-        internal System.Windows.Controls.Button CameraMasterButton;
-        internal System.Windows.Controls.StackPanel CameraAppsPanel;
-        internal System.Windows.Controls.TextBlock MicGlobalText;
-        internal System.Windows.Controls.Button MicMasterButton;
-        internal System.Windows.Controls.StackPanel MicAppsPanel;
-        internal System.Windows.Controls.ScrollViewer ShredderView;
-        internal System.Windows.Controls.TextBlock ShredderHeadlineText;
-        internal System.Windows.Controls.TextBlock ShredderDetailText;
-        internal System.Windows.Controls.TextBlock ShredderCountText;
-        internal System.Windows.Controls.StackPanel ShredderSelectionPanel;
-        internal System.Windows.Controls.ProgressBar ShredderProgress;
-        internal System.Windows.Controls.ComboBox ShredderPassCombo;
-        internal System.Windows.Controls.Button ShredNowButton;
-        internal System.Windows.Controls.ScrollViewer WindowsUpdateView;
         internal System.Windows.Controls.Border RebootPendingBanner;
-        internal System.Windows.Controls.Border RebootIconBadge;
-        internal System.Windows.Controls.TextBlock RebootHeadlineText;
-        internal System.Windows.Controls.TextBlock RebootDetailText;
-        internal System.Windows.Controls.Border RebootStatusBadge;
-        internal System.Windows.Controls.TextBlock RebootStatusText;
-        internal System.Windows.Controls.Button RestartReminderButton;
-        internal System.Windows.Controls.TextBlock LastUpdateInstalledText;
-        internal System.Windows.Controls.TextBlock LastUpdateCheckText;
-        internal System.Windows.Controls.TextBlock RecentUpdateCountText;
-        internal System.Windows.Controls.StackPanel RecentUpdatesPanel;
-        internal System.Windows.Controls.Border DriverIconBadge;
-        internal System.Windows.Controls.TextBlock DriverHeadlineText;
-        internal System.Windows.Controls.TextBlock DriverDetailText;
-        internal System.Windows.Controls.TextBlock DriverUpdateCountText;
-        internal System.Windows.Controls.TextBlock ProblemDeviceCountText;
-        internal System.Windows.Controls.StackPanel DriverListPanel;
-        internal System.Windows.Controls.Button InstallDriverUpdatesButton;
         internal System.Windows.Controls.ScrollViewer BrowserView;
         internal System.Windows.Controls.ScrollViewer VPNView;
         internal System.Windows.Controls.TextBlock VpnHeadlineText;
@@ -449,7 +373,6 @@ namespace AegisSecurityUI
         internal System.Windows.Controls.ComboBox ActivityDateFilter;
         internal System.Windows.Controls.TextBlock ActivityFilterSummaryText;
         internal System.Windows.Controls.StackPanel ActivityRowsPanel;
-        internal System.Windows.Controls.ScrollViewer PrivacyView;
         internal System.Windows.Shapes.Ellipse PrivacyStatusDot;
         internal System.Windows.Controls.TextBlock PrivacyHeadlineText;
         internal System.Windows.Controls.TextBlock PrivacyDetailText;
@@ -480,18 +403,12 @@ namespace AegisSecurityUI
         internal System.Windows.Controls.CheckBox PrivacyStartSuggestionsToggle;
         internal System.Windows.Controls.CheckBox PrivacyWindowsSpotlightToggle;
         internal System.Windows.Controls.CheckBox PrivacySettingsSuggestionsToggle;
-        internal System.Windows.Controls.TextBlock ClipboardDetailText;
-        internal System.Windows.Controls.TextBlock ClipboardHeadlineText;
-        internal System.Windows.Controls.CheckBox ClipboardAutoClearToggle;
-        internal System.Windows.Controls.ComboBox ClipboardDelayComboBox;
-        internal System.Windows.Controls.TextBlock ClipboardClearedCountText;
         internal System.Windows.Controls.ScrollViewer ProfileView;
         internal System.Windows.Shapes.Ellipse ProfileAvatarPreview;
         internal System.Windows.Controls.TextBlock ProfileAvatarInitial;
         internal System.Windows.Controls.TextBlock ProfilePreviewName;
         internal System.Windows.Controls.TextBox ProfileNameTextBox;
         internal System.Windows.Controls.TextBlock ProfileSaveStatusText;
-        internal System.Windows.Controls.ScrollViewer SettingsView;
         internal System.Windows.Controls.Button SettingsGeneralButton;
         internal System.Windows.Controls.Button SettingsNotificationsButton;
         internal System.Windows.Controls.Button SettingsAppearanceButton;
@@ -505,7 +422,6 @@ namespace AegisSecurityUI
         internal System.Windows.Controls.CheckBox StoreHistoryCheckBox;
         internal System.Windows.Controls.CheckBox DiagnosticsCheckBox;
         internal System.Windows.Controls.CheckBox SampleSubmissionCheckBox;
-        internal System.Windows.Controls.TextBlock SettingsBackupStatusText;
         internal System.Windows.Controls.StackPanel SettingsNotificationsPanel;
         internal System.Windows.Controls.CheckBox CriticalAlertsCheckBox;
         internal System.Windows.Controls.CheckBox ScanSummariesCheckBox;
@@ -527,10 +443,7 @@ namespace AegisSecurityUI
         internal System.Windows.Controls.CheckBox AutomaticAppUpdatesCheckBox;
         internal System.Windows.Controls.CheckBox AutomaticDefinitionsCheckBox;
         internal System.Windows.Controls.ComboBox ReleaseChannelComboBox;
-        internal System.Windows.Controls.Button ReleaseNotesRefreshButton;
-        internal System.Windows.Controls.StackPanel ReleaseNotesPanel;
         internal System.Windows.Controls.StackPanel SettingsDiagnosticsPanel;
-        internal System.Windows.Controls.StackPanel CrashLogListPanel;
         internal System.Windows.Controls.StackPanel SettingsAboutPanel;
         internal System.Windows.Controls.StackPanel AboutOverviewPanel;
         internal System.Windows.Controls.TextBlock AboutVersionBadgeText;
@@ -539,12 +452,6 @@ namespace AegisSecurityUI
         internal System.Windows.Controls.StackPanel AboutEulaPanel;
         internal System.Windows.Controls.TextBlock AboutEulaVersionBadgeText;
         internal System.Windows.Controls.TextBox EulaSettingsText;
-        internal System.Windows.Controls.Border ProtectionAlertBanner;
-        internal System.Windows.Controls.TextBlock ProtectionAlertBannerText;
-        /// <summary>
-        /// Set once the XAML has been loaded, so loading the component a second time does nothing.
-        /// </summary>
-        private bool _contentLoaded;
         [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
         private static extern uint QueryDosDevice(string lpDeviceName, StringBuilder lpTargetPath, int ucchMax);
         [DllImport("user32.dll")]
@@ -563,5 +470,195 @@ namespace AegisSecurityUI
         private static extern bool AddClipboardFormatListener(IntPtr hwnd);
         [DllImport("user32.dll", SetLastError = true)]
         private static extern bool RemoveClipboardFormatListener(IntPtr hwnd);
+
+        public MainWindow()
+        {
+            LoadPreferencesFile();
+            InitializeComponent();
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            // The licence agreement comes before anything else runs. Declining closes the app.
+            string acceptedVersion;
+            if (!preferences.TryGetValue("EulaAcceptedVersion", out acceptedVersion) || acceptedVersion != EulaTerms.CurrentVersion)
+            {
+                EulaDialog eula = new EulaDialog { Owner = this };
+                if (eula.ShowDialog() != true)
+                {
+                    allowApplicationExit = true;
+                    Close();
+                    return;
+                }
+                preferences["EulaAcceptedVersion"] = EulaTerms.CurrentVersion;
+                SavePreferencesFile();
+            }
+
+            trayIcon = new Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Shield, Text = Title, Visible = true };
+            trayIcon.DoubleClick += delegate { RestoreFromTray(); };
+            trayIcon.ContextMenuStrip = new Forms.ContextMenuStrip();
+            trayIcon.ContextMenuStrip.Items.Add("Open", null, delegate { RestoreFromTray(); });
+            trayIcon.ContextMenuStrip.Items.Add("Exit", null, delegate
+            {
+                allowApplicationExit = true;
+                Close();
+            });
+
+            InitializeClipboardGuard();
+            InitializeConnectionSampling();
+            // One read at once and then one a minute, so the alert banner notices protection that
+            // was turned off while the window is open.
+            EventHandler refreshDashboard = delegate
+            {
+                RefreshDefenderStatus();
+                RefreshNetworkStatus();
+                RefreshDashboardBlockingCard();
+            };
+            dashboardLiveRefreshTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+            dashboardLiveRefreshTimer.Tick += refreshDashboard;
+            dashboardLiveRefreshTimer.Start();
+            refreshDashboard(this, EventArgs.Empty);
+        }
+
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+            if (!allowApplicationExit)
+            {
+                e.Cancel = true;
+                Hide();
+            }
+        }
+
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            ShutdownClipboardGuard();
+            StopAegisCoreAutoRefresh();
+            if (connectionSamplingTimer != null)
+            {
+                connectionSamplingTimer.Stop();
+            }
+            if (dashboardLiveRefreshTimer != null)
+            {
+                dashboardLiveRefreshTimer.Stop();
+            }
+            if (trayIcon != null)
+            {
+                trayIcon.Dispose();
+            }
+        }
+
+        internal void RestoreFromTray()
+        {
+            Show();
+            IntPtr handle = new WindowInteropHelper(this).Handle;
+            ShowWindow(handle, WindowState == WindowState.Minimized ? SW_RESTORE : SW_SHOW);
+            Activate();
+            SetForegroundWindow(handle);
+        }
+
+        private void ShowAppNotification(string title, string message, bool warning)
+        {
+            if (trayIcon != null)
+            {
+                trayIcon.ShowBalloonTip(5000, title, message, warning ? Forms.ToolTipIcon.Warning : Forms.ToolTipIcon.Info);
+            }
+        }
+
+        private void Nav_Click(object sender, RoutedEventArgs e)
+        {
+            Button button = sender as Button;
+            string page = button == null ? null : Convert.ToString(button.Tag);
+            if (string.IsNullOrEmpty(page))
+            {
+                return;
+            }
+
+            ScrollViewer[] pages = { DashboardView, AegisCoreView, NetworkView, BlockingView, QuarantineView, DevicePrivacyView, PrivacyView, ShredderView, WindowsUpdateView, SettingsView };
+            foreach (ScrollViewer view in pages)
+            {
+                view.Visibility = view.Name == page ? Visibility.Visible : Visibility.Collapsed;
+            }
+            if (page != "AegisCoreView")
+            {
+                StopAegisCoreAutoRefresh();
+            }
+
+            switch (page)
+            {
+                case "DashboardView": RefreshDashboardBlockingCard(); break;
+                case "AegisCoreView":
+                    RefreshAegisCoreStatus();
+                    RefreshListeningPorts();
+                    RefreshOpenPorts();
+                    StartAegisCoreAutoRefresh();
+                    break;
+                case "NetworkView": RefreshNetworkStatus(); RefreshSecureDnsStatus(); break;
+                case "BlockingView": RefreshBlockingStatus(); break;
+                case "QuarantineView": RefreshQuarantineStatus(); break;
+                case "DevicePrivacyView": RefreshDevicePrivacyStatus(); break;
+                case "PrivacyView": ApplyClipboardStatus(); break;
+                case "ShredderView": RefreshShredderSelectionUi(); break;
+                case "WindowsUpdateView": RefreshWindowsUpdateStatus(); break;
+                case "SettingsView": RefreshCrashLogList(); RefreshReleaseNotes(); break;
+            }
+        }
+
+        /// <summary>
+        /// One Key=Value a line, split at the first '='; '#' lines are skipped. A missing or
+        /// unreadable file leaves the preferences empty.
+        /// </summary>
+        private void LoadPreferencesFile()
+        {
+            try
+            {
+                if (!File.Exists(PreferencesPath))
+                {
+                    return;
+                }
+                foreach (string rawLine in File.ReadAllLines(PreferencesPath))
+                {
+                    string line = rawLine.Trim();
+                    int sep = line.IndexOf('=');
+                    if (sep > 0 && !line.StartsWith("#"))
+                    {
+                        preferences[line.Substring(0, sep)] = line.Substring(sep + 1);
+                    }
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private void SavePreferencesFile()
+        {
+            try
+            {
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(PreferencesPath));
+                File.WriteAllLines(PreferencesPath, preferences.Select(pair => pair.Key + "=" + pair.Value.Replace("\r", "").Replace("\n", "")), new UTF8Encoding(false));
+            }
+            catch
+            {
+                // Like the services, a preference that can't be written never breaks the app.
+            }
+        }
+
+        private bool GetPreferenceBool(string key, bool fallback)
+        {
+            string value;
+            bool parsed;
+            return preferences.TryGetValue(key, out value) && bool.TryParse(value, out parsed) ? parsed : fallback;
+        }
+
+        private int GetPreferenceInt(string key, int fallback, int min, int max)
+        {
+            string value;
+            int parsed;
+            if (!preferences.TryGetValue(key, out value) || !int.TryParse(value, out parsed))
+            {
+                return fallback;
+            }
+            return Math.Max(min, Math.Min(max, parsed));
+        }
     }
 }
