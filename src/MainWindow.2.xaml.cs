@@ -392,7 +392,7 @@ namespace AegisSecurityUI
                 {
                     // Event 3006 is a DNS query; its first property is the name asked for. Each
                     // name comes once, with how often it was asked in the last 24 hours.
-                    string output = RunPowerShell("Get-WinEvent -FilterHashtable @{LogName='Microsoft-Windows-DNS-Client/Operational'; Id=3006; StartTime=(Get-Date).AddHours(-24)} -ErrorAction SilentlyContinue | ForEach-Object { [string]$_.Properties[0].Value } | Group-Object | ForEach-Object { 'Query=' + $_.Name + '|' + $_.Count }");
+                    string output = RunPowerShell("$events = @(Get-WinEvent -FilterHashtable @{LogName='Microsoft-Windows-DNS-Client/Operational'; Id=3006; StartTime=(Get-Date).AddHours(-24)} -ErrorAction SilentlyContinue); $events | ForEach-Object { [string]$_.Properties[0].Value } | Group-Object | ForEach-Object { 'Query=' + $_.Name + '|' + $_.Count }");
                     int blockedLookups = 0;
                     using (StringReader reader = new StringReader(output))
                     {

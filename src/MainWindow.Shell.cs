@@ -624,7 +624,7 @@ namespace AegisSecurityUI
             if (aegisCoreLoggingActionRunning) return;
             if (!ConfirmDialog.Show(this,
                 "Enable blocked-attempt logging?",
-                "Turns on Windows' Filtering Platform packet-drop auditing. This records when a connection is blocked — by AEGIS Core or Windows Firewall generally — to the Windows Security event log, including which app and destination. It only records blocks, never allowed traffic content.",
+                "Turns on Windows' Filtering Platform connection auditing. This records when a connection is blocked — by AEGIS Core or Windows Firewall generally — to the Windows Security event log, including which app and destination. It only records blocks, never allowed traffic content.",
                 "Enable logging",
                 "Windows will request administrator approval.",
                 false,
@@ -636,7 +636,7 @@ namespace AegisSecurityUI
             BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += (s2, e2) =>
             {
-                RunElevatedPowerShell("auditpol /set /subcategory:\"Filtering Platform Packet Drop\" /failure:enable");
+                RunElevatedPowerShell("auditpol /set /subcategory:\"Filtering Platform Connection\" /failure:enable");
             };
             worker.RunWorkerCompleted += (s2, e2) =>
             {

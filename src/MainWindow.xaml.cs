@@ -526,6 +526,7 @@ namespace AegisSecurityUI
             {
                 e.Cancel = true;
                 Hide();
+                StopAegisCoreAutoRefresh();
             }
         }
 
@@ -554,6 +555,10 @@ namespace AegisSecurityUI
             ShowWindow(handle, WindowState == WindowState.Minimized ? SW_RESTORE : SW_SHOW);
             Activate();
             SetForegroundWindow(handle);
+            if (AegisCoreView.Visibility == Visibility.Visible)
+            {
+                StartAegisCoreAutoRefresh();
+            }
         }
 
         private void ShowAppNotification(string title, string message, bool warning)
