@@ -456,14 +456,21 @@ namespace AegisSecurityUI
         private void ClearClipboardNow()
         {
             bool hadContent = ClipboardHasContent();
+            bool cleared = false;
             try
             {
                 Clipboard.Clear();
+                cleared = true;
             }
-            catch { }
-            // The counter counts only clears that removed something. Clearing an already empty
-            // clipboard, or a clear that throws, still counts if content was seen beforehand.
-            if (hadContent)
+            catch
+            {
+                // A clipboard held open by another process is not cleared; with auto-clear on,
+                // the countdown starts again so the clear is tried once more.
+                if (ClipboardAutoClearToggle.IsChecked == true) clipboardAutoClearTimer.Start();
+            }
+            // The counter counts only clears that removed something: a clear of an already empty
+            // clipboard, or one that throws, does not count.
+            if (hadContent && cleared)
             {
                 clipboardClearedCount++;
             }

@@ -48,7 +48,7 @@ namespace AegisSecurityUI
                 "  if ($len -gt 0) { $driveMap[$sb.ToString()] = $drive }\r\n" +
                 "}\r\n" +
                 "function Resolve-AegisDevicePath($p) {\r\n" +
-                "  foreach ($dev in $driveMap.Keys) { if ($p -like ($dev + '*')) { return $p -replace [regex]::Escape($dev), $driveMap[$dev] } }\r\n" +
+                "  foreach ($dev in $driveMap.Keys) { if ($p -like ($dev + '\\*')) { return $p -replace [regex]::Escape($dev), $driveMap[$dev] } }\r\n" +
                 "  return $p\r\n" +
                 "}\r\n" +
                 "$cutoff = (Get-Date).AddHours(-24)\r\n" +

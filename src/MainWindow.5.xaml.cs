@@ -495,15 +495,16 @@ namespace AegisSecurityUI
             try
             {
                 // The webcam root is written first. If the microphone write then fails, the camera
-                // stays denied, and the error text says that nothing changed.
+                // stays denied, and the page is refreshed to show it.
                 WriteConsentRootValue("webcam", false);
                 WriteConsentRootValue("microphone", false);
                 RefreshDevicePrivacyStatus();
             }
             catch (Exception error)
             {
+                RefreshDevicePrivacyStatus();
                 MessageBox.Show(
-                    "Camera and microphone access were not changed.\n\n" + error.Message,
+                    "Camera and microphone access could not both be turned off. The page shows what is in place now.\n\n" + error.Message,
                     "AEGIS Blackwall",
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);

@@ -230,7 +230,7 @@ namespace AegisSecurityUI
         {
             if (button == null) return;
             bool isActive = !string.IsNullOrEmpty(currentDns) &&
-                            currentDns.IndexOf(presetPrimaryIp, StringComparison.OrdinalIgnoreCase) >= 0;
+                            currentDns.Split(',').Contains(presetPrimaryIp, StringComparer.OrdinalIgnoreCase);
             button.Content = isActive ? "Active" : "Use this";
             button.Style = TryFindResource(isActive ? "PrimaryButton" : "SecondaryButton") as Style;
             button.IsEnabled = !actionInFlight && !isActive;
