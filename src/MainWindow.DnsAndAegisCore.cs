@@ -26,7 +26,7 @@ namespace AegisSecurityUI
 {
     public partial class MainWindow : Window
     {
-        #region Velopack update model
+        #region Release Notes
 
         private void ApplyReleaseNotes(List<ReleaseEntry> releases)
         {

@@ -20,7 +20,7 @@ namespace AegisSecurityUI
 {
     public partial class MainWindow : Window
     {
-        #region Core Power Controls
+        #region Listening Ports
 
         private void ApplyListeningPorts(ConnectionsStatus status)
         {
@@ -507,7 +507,7 @@ namespace AegisSecurityUI
 
         #endregion
 
-        #region Privacy Controls
+        #region Crash Logs
 
         private void RefreshCrashLogList()
         {

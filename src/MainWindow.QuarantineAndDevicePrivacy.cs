@@ -780,7 +780,7 @@ namespace AegisSecurityUI
             return string.IsNullOrEmpty(value) ? value : char.ToLowerInvariant(value[0]) + value.Substring(1);
         }
 
-        // "AutoLaunchot" -> "Auto Launchot": an uppercase letter that begins a new word gets a space.
+        // "AutoLaunch" -> "Auto Launch": an uppercase letter that begins a new word gets a space.
         // Word boundaries are lowercase-to-uppercase ("autoLaunch") and the end of an acronym
         // ("HTMLParser" -> "HTML Parser"), so existing spacing is left alone.
         private static string SplitCamelCase(string value)
