@@ -48,7 +48,7 @@ namespace AegisSecurityUI
                         } else if (line.StartsWith("Problem=", StringComparison.OrdinalIgnoreCase)) {
                             // 8 is the length of "Problem=". Missing trailing fields become empty
                             // strings, and a blank name becomes "Unknown device".
-                            string raw = line.Substring(8); string[] parts = raw.Split('|');
+                            string[] parts = line.Substring(8).Split('|');
                             res.ProblemDevices.Add(new ProblemDevice {
                                 Name = parts.Length > 0 && !string.IsNullOrWhiteSpace(parts[0]) ? parts[0].Trim() : "Unknown device",
                                 Status = parts.Length > 1 ? parts[1].Trim() : "",
@@ -406,7 +406,7 @@ namespace AegisSecurityUI
                 // only for 8 seconds.
                 request.Timeout = 8000; request.UserAgent = "AEGIS-Blackwall-App";
                 string raw;
-                using (var resp = (HttpWebResponse)request.GetResponse())
+                using (var resp = request.GetResponse())
                 using (var reader = new StreamReader(resp.GetResponseStream())) raw = reader.ReadToEnd();
                 // JavaScriptSerializer returns JSON objects as Dictionary<string, object>. A root
                 // that is not an object, or one with no "releases" key, yields an empty list
